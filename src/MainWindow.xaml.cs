@@ -26,7 +26,14 @@ namespace Simple_Video_Trimmer
         public MainWindow()
         {
             InitializeComponent();
-            File.WriteAllBytes(ffmpegBinary, Properties.Resources.ffmpegp);
+            try
+            {
+                File.WriteAllBytes(ffmpegBinary, Properties.Resources.ffmpegp);
+            }
+            catch (IOException)
+            {
+                // Another copy of the program is running ffmpeg.exe from this path; use that one
+            }
             ProgramLogger.Text = string.Empty;
             CRFLevel.Text = Settings.Default.CRFLevelSetting;
         }
@@ -124,56 +131,65 @@ namespace Simple_Video_Trimmer
             var startTimeStr = $"{TrimStartInputHours.Text}:{TrimStartInputMinutes.Text}:{TrimStartInputSeconds.Text}.{TrimStartInputMilliseconds.Text}";
             var endTimeStr = $"{TrimEndInputHours.Text}:{TrimEndInputMinutes.Text}:{TrimEndInputSeconds.Text}.{TrimEndInputMilliseconds.Text}";
             var timeStart = startTimeStr == "00:00:00.00" ? string.Empty : $"-ss {startTimeStr}";
-            var timeEnd = endTimeStr == "00:00:00.00" ? string.Empty : $"-t {endTimeStr}";
+            var timeEnd = endTimeStr == "00:00:00.00" ? string.Empty : $"-to {endTimeStr}";
 
             var encodePreset = EncodeSpeed.Text == "medium" ? string.Empty : $"-preset {EncodeSpeed.Text}";
             var crfLevel = string.IsNullOrEmpty(CRFLevel.Text) ? "crf=31" : $"crf={CRFLevel.Text}";
             var encodeFileSize = ReduceFilesize.IsChecked == true ? $"-vcodec libx264 -x264-params {crfLevel} {encodePreset}" : "-c copy";
 
             var ffmpegBinaryParams =
-                $"{timeStart} -y -i \"{fullInputPath}\" -movflags +faststart {encodeFileSize} {timeEnd} \"{VideoOutBox.Text}\"";
+                $"{timeStart} {timeEnd} -y -i \"{fullInputPath}\" -movflags +faststart {encodeFileSize} \"{VideoOutBox.Text}\"";
 
-            if (File.Exists(VideoOutBox.Text))
+            try
             {
-                LogStatus("Trimmed file already exists.. deleting it", true);
-                File.Delete(VideoOutBox.Text);
-                LogStatus("Existing trimmed file deleted", true);
-            }
-
-            // Sets up the ffmpeg process so the application doesn't hang during the encode
-            var proc = new Process
-            {
-                StartInfo =
+                if (File.Exists(VideoOutBox.Text))
                 {
-                    FileName = ffmpegBinary,
-                    Arguments = ffmpegBinaryParams,
-                    CreateNoWindow = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true,
-                    UseShellExecute = false
+                    LogStatus("Trimmed file already exists.. deleting it", true);
+                    File.Delete(VideoOutBox.Text);
+                    LogStatus("Existing trimmed file deleted", true);
                 }
-            };
 
-            proc.OutputDataReceived += CaptureOutput;
-            proc.ErrorDataReceived += CaptureError;
+                // Sets up the ffmpeg process so the application doesn't hang during the encode
+                var proc = new Process
+                {
+                    StartInfo =
+                    {
+                        FileName = ffmpegBinary,
+                        Arguments = ffmpegBinaryParams,
+                        CreateNoWindow = true,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true,
+                        UseShellExecute = false
+                    }
+                };
 
-            if (endTimeStr != "00:00:00.00")
-            {
-                LogStatus("Trimming video", true);
-            }
+                proc.OutputDataReceived += CaptureOutput;
+                proc.ErrorDataReceived += CaptureError;
+
+                if (endTimeStr != "00:00:00.00")
+                {
+                    LogStatus("Trimming video", true);
+                }
                 proc.Start();
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
                 await Task.Run(() => proc.WaitForExit());
-            proc.Close();
-            proc.Dispose();
-            if (File.Exists(VideoOutBox.Text))
-            {
-                LogStatus("Video modifications completed", true);
+                var exitCode = proc.ExitCode;
+                proc.Close();
+                proc.Dispose();
+                if (exitCode == 0 && File.Exists(VideoOutBox.Text))
+                {
+                    LogStatus("Video modifications completed", true);
+                }
+                else
+                {
+                    LogStatus("Error modifying video", true);
+                }
             }
-            else
+            catch (Exception ex)
             {
                 LogStatus("Error modifying video", true);
+                LogStatus(ex.Message, true);
             }
             SaveVideoButton.IsEnabled = true;
         }
