@@ -45,7 +45,7 @@ namespace Simple_Video_Trimmer
 
             openFileDialog1.InitialDirectory = Properties.Settings.Default.inputVideoPath;
             openFileDialog1.Filter = "All files (*.*)|*.*";
-            openFileDialog1.FilterIndex = +2;
+            openFileDialog1.FilterIndex = 2;
 
             if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
